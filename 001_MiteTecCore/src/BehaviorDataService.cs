@@ -17,7 +17,7 @@ public sealed class BehaviorDataService
     /// Days are cut at UTC+08:00, the only dayBasis ReadCharacter accepts.
     /// </summary>
     private static readonly TimeSpan DayOffset = TimeSpan.FromHours(8);
-    private static readonly Dictionary<string, string> ClassNames = new(StringComparer.Ordinal)
+    internal static readonly Dictionary<string, string> ClassNames = new(StringComparer.Ordinal)
     {
         ["WARRIOR"] = "战士", ["PALADIN"] = "圣骑士", ["HUNTER"] = "猎人", ["ROGUE"] = "潜行者",
         ["PRIEST"] = "牧师", ["SHAMAN"] = "萨满祭司", ["MAGE"] = "法师", ["WARLOCK"] = "术士",
@@ -352,7 +352,7 @@ public sealed class BehaviorDataService
         var day = new BehaviorDay { Date = date, Counts = new BehaviorCounts {
             CollectedSeconds = N(time, "observedSeconds"), CombatSeconds = N(time, "combatSeconds"), NonCombatSeconds = N(time, "nonCombatSeconds"), UnknownCombatSeconds = N(time, "unknownCombatSeconds"),
             CombatEntries = L(counts, "combatsEntered"), CombatsCompleted = L(counts, "combatsCompleted"), Deaths = L(counts, "deaths"), CastSuccesses = L(counts, "castsSucceeded"),
-            CastFailures = L(counts, "castsFailed"), QuestsAccepted = L(counts, "questsAccepted"), QuestsTurnedIn = L(counts, "questsTurnedIn"), XpGained = L(counts, "xpGained"), LevelsGained = L(counts, "levelsGained") }};
+            CastFailures = L(counts, "castsFailed"), CastInterruptions = L(counts, "castsInterrupted"), QuestsAccepted = L(counts, "questsAccepted"), QuestsTurnedIn = L(counts, "questsTurnedIn"), XpGained = L(counts, "xpGained"), LevelsGained = L(counts, "levelsGained") }};
         // Collected time may be at most one day plus one second. The parts may exceed it by 2
         // seconds, e.g. collected 100 allows combat+noncombat+unknown up to 102 but rejects 103.
         if (day.Counts.CollectedSeconds > 86401 || day.Counts.CombatSeconds + day.Counts.NonCombatSeconds + day.Counts.UnknownCombatSeconds > day.Counts.CollectedSeconds + 2) throw new InvalidDataException();
@@ -366,7 +366,10 @@ public sealed class BehaviorDataService
         // partial.
         day.IsPartial = quality.Any(kv => kv.Key != "detailDropped" && (kv.Value is double d && d > 0 || kv.Value is bool b && b));
         foreach (var (key, value) in Limited(D(raw, "spells"))) { long id = Id(key); if (value is not Dictionary<string, object?> row) throw new InvalidDataException(); day.Spells.Add(new BehaviorSpell { SpellId = id, Name = Label(S(row, "name")), Successes = L(row, "succeeded"), Failures = L(row, "failed"), Interrupted = L(row, "interrupted") }); }
-        foreach (var (key, value) in Limited(D(raw, "maps"))) { long id = Id(key); if (value is not Dictionary<string, object?> row) throw new InvalidDataException(); day.Zones.Add(new BehaviorZone { MapId = id, Name = Label(S(row, "name")), Seconds = N(row, "seconds"), Visits = L(row, "visits") }); }
+        foreach (var (key, value) in Limited(D(raw, "maps"))) { long id = Id(key); if (value is not Dictionary<string, object?> row) throw new InvalidDataException(); day.Zones.Add(new BehaviorZone { MapId = id, Name = Label(S(row, "name")), Seconds = N(row, "seconds"), Visits = L(row, "visits"), XpGained = L(row, "xpGained"), Deaths = L(row, "deaths"), CombatEntries = L(row, "combatsEntered") }); }
+        // Collector 0.2.1 and later writes these three figures on every map row.
+        var maps = D(raw, "maps").Values.OfType<Dictionary<string, object?>>().ToList();
+        day.HasZoneDetail = maps.Count > 0 && maps.All(row => new[] { "xpGained", "deaths", "combatsEntered" }.All(row.ContainsKey));
         ValidateDay(day);
         return day;
     }
@@ -414,18 +417,20 @@ public sealed class BehaviorDataService
     {
         var merged = new BehaviorDay { Date = date };
         var source2 = source.ToList();
+        // A merged day has zone detail only when every part has it.
+        merged.HasZoneDetail = source2.Count > 0 && source2.All(d => d.HasZoneDetail);
         foreach (var day in source2) { Add(merged.Counts, day.Counts); merged.IsPartial |= day.IsPartial; merged.HasLegacyData |= day.HasLegacyData; merged.DetailDropped += day.DetailDropped; }
         // When the same spell or map has several names, the last non-empty one in source order is
         // kept.
         foreach (var group in source2.SelectMany(d => d.Spells).GroupBy(s => s.SpellId)) merged.Spells.Add(new BehaviorSpell { SpellId = group.Key, Name = group.Select(s => s.Name).LastOrDefault(n => n.Length > 0) ?? "", Successes = group.Sum(s => s.Successes), Failures = group.Sum(s => s.Failures), Interrupted = group.Sum(s => s.Interrupted) });
-        foreach (var group in source2.SelectMany(d => d.Zones).GroupBy(z => z.MapId)) merged.Zones.Add(new BehaviorZone { MapId = group.Key, Name = group.Select(z => z.Name).LastOrDefault(n => n.Length > 0) ?? "", Seconds = group.Sum(z => z.Seconds), Visits = group.Sum(z => z.Visits) });
+        foreach (var group in source2.SelectMany(d => d.Zones).GroupBy(z => z.MapId)) merged.Zones.Add(new BehaviorZone { MapId = group.Key, Name = group.Select(z => z.Name).LastOrDefault(n => n.Length > 0) ?? "", Seconds = group.Sum(z => z.Seconds), Visits = group.Sum(z => z.Visits), XpGained = group.Sum(z => z.XpGained), Deaths = group.Sum(z => z.Deaths), CombatEntries = group.Sum(z => z.CombatEntries) });
         return merged;
     }
 
     internal static void Add(BehaviorCounts a, BehaviorCounts b)
     {
         a.CollectedSeconds += b.CollectedSeconds; a.CombatSeconds += b.CombatSeconds; a.NonCombatSeconds += b.NonCombatSeconds; a.UnknownCombatSeconds += b.UnknownCombatSeconds;
-        a.CombatEntries += b.CombatEntries; a.CombatsCompleted += b.CombatsCompleted; a.Deaths += b.Deaths; a.CastSuccesses += b.CastSuccesses; a.CastFailures += b.CastFailures; a.QuestsAccepted += b.QuestsAccepted; a.QuestsTurnedIn += b.QuestsTurnedIn; a.XpGained += b.XpGained; a.LevelsGained += b.LevelsGained;
+        a.CombatEntries += b.CombatEntries; a.CombatsCompleted += b.CombatsCompleted; a.Deaths += b.Deaths; a.CastSuccesses += b.CastSuccesses; a.CastFailures += b.CastFailures; a.CastInterruptions += b.CastInterruptions; a.QuestsAccepted += b.QuestsAccepted; a.QuestsTurnedIn += b.QuestsTurnedIn; a.XpGained += b.XpGained; a.LevelsGained += b.LevelsGained;
     }
 
     private static void ValidateArchive(BehaviorArchive archive)

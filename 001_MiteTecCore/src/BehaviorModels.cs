@@ -29,6 +29,10 @@ public sealed class BehaviorDay {
   public bool IsPartial { get; set; }
   public bool HasLegacyData { get; set; }
   /// <summary>
+  /// True when every map row carries XP, deaths and combat entries (collector 0.2.1 and later).
+  /// </summary>
+  public bool HasZoneDetail { get; set; }
+  /// <summary>
   /// Copied from the session's "dropped" value onto the last day only.
   /// </summary>
   public long DetailDropped { get; set; }
@@ -46,6 +50,7 @@ public sealed class BehaviorCounts {
   public long Deaths { get; set; }
   public long CastSuccesses { get; set; }
   public long CastFailures { get; set; }
+  public long CastInterruptions { get; set; }
   public long QuestsAccepted { get; set; }
   public long QuestsTurnedIn { get; set; }
   public long XpGained { get; set; }
@@ -63,6 +68,9 @@ public sealed class BehaviorZone {
   public string Name { get; set; } = "";
   public double Seconds { get; set; }
   public long Visits { get; set; }
+  public long XpGained { get; set; }
+  public long Deaths { get; set; }
+  public long CombatEntries { get; set; }
 }
 /// <summary>
 /// Schema starts at 1 for a new archive.

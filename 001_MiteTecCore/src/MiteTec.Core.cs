@@ -13,6 +13,7 @@ namespace MiteTec.Core;
 public sealed class UpdateService : IDisposable
 {
     public const long MaximumArchiveBytes = 32L * 1024 * 1024;
+    private const string KeyApi = "https://addons.example/api/keys/";
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
     private readonly HttpClient http;
     private readonly bool ownsClient;
@@ -28,7 +29,13 @@ public sealed class UpdateService : IDisposable
         this.isGameRunning = isGameRunning ?? GameProcesses.IsGameRunning;
     }
 
-    public async Task<AddonStatus> CheckAsync(AddonDefinition addon, string gameDirectory, CancellationToken ct = default)
+    public Task<AddonStatus> CheckAsync(AddonDefinition addon, string gameDirectory, CancellationToken ct = default) => CheckAsync(addon, gameDirectory, null, null, ct);
+
+    /// <summary>
+    /// A key-only add-on is checked through the key API with the stored key, if any; its reply
+    /// says whether a key is still needed.
+    /// </summary>
+    public async Task<AddonStatus> CheckAsync(AddonDefinition addon, string gameDirectory, string? key, string? deviceId, CancellationToken ct = default)
     {
         string? installed = null;
         try
@@ -46,6 +53,15 @@ public sealed class UpdateService : IDisposable
             // This is read before the network call, so an error status still carries the installed
             // version.
             installed = ReadInstalledVersion(addon, game);
+            if (addon.RequiresKey)
+            {
+                var latest = await PostKeyApiAsync<KeyLatestEnvelope>("latest", addon, key, deviceId, ct);
+                if (latest.Release is not null)
+                {
+                    ValidateManifest(addon, latest.Release);
+                }
+                return new AddonStatus(addon, installed, latest.Release, null) { NeedsKey = latest.RequiresKey };
+            }
             var bytes = await GetBytesAsync(new Uri(addon.ManifestUrl), 1_048_576, ct);
             var release = JsonSerializer.Deserialize<ReleaseManifest>(bytes) ?? throw new InvalidDataException("官网返回了空的版本信息。");
             ValidateManifest(addon, release);
@@ -61,10 +77,16 @@ public sealed class UpdateService : IDisposable
         }
     }
 
-    public async Task InstallAsync(AddonDefinition addon, ReleaseManifest release, string gameDirectory, IProgress<string>? progress = null, CancellationToken ct = default)
+    public async Task InstallAsync(AddonDefinition addon, ReleaseManifest release, string gameDirectory, IProgress<string>? progress = null, CancellationToken ct = default, string? key = null, string? deviceId = null)
     {
         AddonCatalog.Require(addon);
         ValidateManifest(addon, release);
+        // The key API decides on every install of a key-only add-on; without its consent nothing
+        // is downloaded.
+        if (addon.RequiresKey && (await PostKeyApiAsync<KeyLatestEnvelope>("latest", addon, key, deviceId, ct)).RequiresKey)
+        {
+            throw new InvalidOperationException("请先输入激活 Key 解锁该插件。");
+        }
         var game = GamePaths.Resolve(gameDirectory);
         RequireGameClosed();
         using var gate = AcquireLock(game);
@@ -142,6 +164,32 @@ public sealed class UpdateService : IDisposable
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// Asks the key API to accept a key for this device. A refusal throws with the server's own
+    /// message.
+    /// </summary>
+    public async Task<(ReleaseManifest? Release, AddonKeyInfo Info)> VerifyKeyAsync(AddonDefinition addon, string key, string deviceId, CancellationToken ct = default)
+    {
+        AddonCatalog.Require(addon);
+        var reply = await PostKeyApiAsync<KeyVerifyEnvelope>("verify", addon, key, deviceId, ct);
+        if (!reply.Ok || reply.KeyInfo is null)
+        {
+            throw new InvalidOperationException("Key 验证未通过，请检查后重试。");
+        }
+        if (reply.Release is not null)
+        {
+            ValidateManifest(addon, reply.Release);
+        }
+        return (reply.Release, reply.KeyInfo);
+    }
+
+    private async Task<T> PostKeyApiAsync<T>(string action, AddonDefinition addon, string? key, string? deviceId, CancellationToken ct)
+    {
+        var body = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string?> { ["addon"] = addon.Id, ["key"] = key, ["device_id"] = deviceId ?? "" });
+        var bytes = await GetBytesAsync(new Uri(KeyApi + action), 1_048_576, ct, body);
+        return JsonSerializer.Deserialize<T>(bytes) ?? throw new InvalidDataException("官网返回了空的 Key 信息。");
+    }
+
     public bool HasBackup(AddonDefinition addon, string gameDirectory)
     {
         try
@@ -214,7 +262,10 @@ public sealed class UpdateService : IDisposable
         }
     }
 
-    private async Task<byte[]> GetBytesAsync(Uri uri, long maximum, CancellationToken ct)
+    /// <summary>
+    /// With a JSON body the request is a POST to the key API, whose refusals carry an error body.
+    /// </summary>
+    private async Task<byte[]> GetBytesAsync(Uri uri, long maximum, CancellationToken ct, byte[]? json = null)
     {
         if (uri.Scheme != Uri.UriSchemeHttps || uri.Host != "addons.example" || !uri.IsDefaultPort || uri.UserInfo.Length != 0)
         {
@@ -224,7 +275,12 @@ public sealed class UpdateService : IDisposable
         // A timeout from this linked source arrives without ct being cancelled. CheckAsync
         // therefore reports it as a status rather than rethrowing.
         timeout.CancelAfter(TimeSpan.FromSeconds(90));
-        using var request = new HttpRequestMessage(HttpMethod.Get, uri);
+        using var request = new HttpRequestMessage(json is null ? HttpMethod.Get : HttpMethod.Post, uri);
+        if (json is not null)
+        {
+            request.Content = new ByteArrayContent(json);
+            request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+        }
         request.Headers.UserAgent.ParseAdd("MiteTec/0.4.0");
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
         // Reading only the headers first lets the size cap apply while streaming instead of after
@@ -233,6 +289,16 @@ public sealed class UpdateService : IDisposable
         if ((int)response.StatusCode is >= 300 and < 400)
         {
             throw new InvalidDataException("官网返回了重定向，已停止下载。请稍后重试。");
+        }
+        if (json is not null && !response.IsSuccessStatusCode)
+        {
+            ApiErrorEnvelope? refusal = null;
+            try { refusal = JsonSerializer.Deserialize<ApiErrorEnvelope>(await ReadCappedAsync(response, 65_536, timeout.Token)); }
+            catch (JsonException) { }
+            if (!string.IsNullOrWhiteSpace(refusal?.Error?.Message))
+            {
+                throw new InvalidOperationException(refusal.Error.Message);
+            }
         }
         response.EnsureSuccessStatusCode();
         // This catches a redirect followed by a handler that does not disable them.
@@ -245,11 +311,16 @@ public sealed class UpdateService : IDisposable
         {
             throw new InvalidDataException("下载内容超过允许的大小。");
         }
-        await using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
+        return await ReadCappedAsync(response, maximum, timeout.Token);
+    }
+
+    private static async Task<byte[]> ReadCappedAsync(HttpResponseMessage response, long maximum, CancellationToken ct)
+    {
+        await using var input = await response.Content.ReadAsStreamAsync(ct);
         using var output = new MemoryStream();
         var buffer = new byte[64 * 1024];
         int n;
-        while ((n = await input.ReadAsync(buffer, timeout.Token)) != 0)
+        while ((n = await input.ReadAsync(buffer, ct)) != 0)
         {
             // Checking before the write keeps the buffer at or under the maximum: the manifest
             // size for packages, 1 MiB for the manifest itself.

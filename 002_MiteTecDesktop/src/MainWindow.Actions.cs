@@ -590,7 +590,7 @@ public sealed partial class MainWindow
         }
         if (managerUpdates is not null)
         {
-            bool keepManagerRunning = managerUpdates.ApplyAfterExit(settings.AutoUpdateManager, restartManager);
+            bool keepManagerRunning = managerUpdates.ApplyAfterExit(settings.AutoUpdateManager, restartManager, busy);
             // A restart that ApplyAfterExit could not start cancels the close and puts the window
             // back into normal operation.
             if (restartManager && !keepManagerRunning)

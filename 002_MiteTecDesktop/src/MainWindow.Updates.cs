@@ -19,7 +19,10 @@ public sealed partial class MainWindow
 {
     private void InitializeManagerUpdates()
     {
-        managerBackend = new ManagerAppUpdateBackend();
+        // Where no manager installer exists (Linux), the backend throws by design; the window then
+        // runs without self-update and managerUpdates stays null.
+        try { managerBackend = new ManagerAppUpdateBackend(); }
+        catch (PlatformNotSupportedException) { return; }
         managerUpdates = new ManagerAppUpdates(managerBackend);
         // Changed is marshalled to the UI thread. After close, managerClosed stops the refresh
         // from touching controls.
@@ -90,10 +93,10 @@ public sealed partial class MainWindow
 
     private void RefreshManagerUpdates()
     {
-        if (managerUpdates is null) return;
+        if (managerUpdates is null) { managerRestart.IsVisible = false; return; }
         // The ready message is shown only when no phase is in progress; otherwise the updater's
         // own message is shown.
-        managerNotice.Text = managerUpdates.ReadyRelease is { } release && managerUpdates.Phase == ManagerAppUpdatePhase.None
+        managerNotice.Text = managerUpdates.ReadyRelease is { } release && managerUpdates.Phase == ManagerAppUpdatePhase.Idle
             ? "客户端 v" + release.Version + " 已就绪，可重启更新。"
             : managerUpdates.Message;
         managerNotice.Foreground = managerUpdates.Phase == ManagerAppUpdatePhase.Failed ? Warning : Muted;
