@@ -1,0 +1,2 @@
+MyForeverCoachDB = MyForeverCoachDB or {}
+-- 0.2.1: zone detail
