@@ -121,7 +121,7 @@ public static class BehaviorAiCoach
             ["current"] = Figures(now),
             ["previous"] = analysis.Previous is { } old ? Figures(old) : null,
             ["zoneDetailDays"] = analysis.ZoneDetailDays,
-            ["zones"] = new JsonArray(analysis.Zones.Take(10).Select(z => (JsonNode)new JsonObject { ["name"] = z.DisplayName, ["minutes"] = Round(z.Seconds / 60), ["visits"] = z.Visits, ["xpPerHour"] = z.XpPerHour is { } xp ? Round(xp) : null, ["deaths"] = z.DetailSeconds > 0 ? z.Deaths : null }).ToArray()),
+            ["zones"] = new JsonArray(analysis.Zones.Take(10).Select(z => (JsonNode)new JsonObject { ["name"] = z.DisplayName, ["minutes"] = Round(z.Seconds / 60), ["visits"] = z.Visits, ["xpPerHour"] = Round(z.XpPerHour, 0), ["deaths"] = z.DetailSeconds > 0 ? z.Deaths : null }).ToArray()),
             ["topSpells"] = new JsonArray(analysis.Spells.Take(10).Select(s => (JsonNode)new JsonObject { ["name"] = s.DisplayName, ["successes"] = s.Successes, ["failures"] = s.Failures, ["interrupted"] = s.Interrupted, ["failureRate"] = Round(s.FailureRate, 3), ["interruptRate"] = Round(s.InterruptRate, 3) }).ToArray()),
             ["insights"] = new JsonArray(analysis.Insights.Select(i => (JsonNode)new JsonObject { ["tone"] = i.Tone.ToString(), ["title"] = i.Title, ["evidence"] = i.Evidence, ["lowSample"] = i.LowSample }).ToArray())
         };
@@ -146,7 +146,7 @@ public static class BehaviorAiCoach
         ["questsTurnedIn"] = s.QuestsTurnedIn,
         ["xpGained"] = s.XpGained,
         ["levelsGained"] = s.LevelsGained,
-        ["xpPerHour"] = Round(s.XpPerHour),
+        ["xpPerHour"] = Round(s.XpPerHour, 0),
         ["questsPerHour"] = Round(s.QuestsPerHour),
         ["combatShare"] = Round(s.CombatShare, 3),
         ["averageCombatSeconds"] = Round(s.AverageCombatSeconds),
@@ -213,7 +213,7 @@ public static class BehaviorAiCoach
             var reply = JsonNode.Parse(text)?["choices"]?[0]?["message"]?["content"]?.GetValue<string>();
             if (!string.IsNullOrWhiteSpace(reply)) return reply.Trim();
         }
-        catch (Exception error) when (error is JsonException or InvalidOperationException or FormatException)
+        catch (Exception error) when (error is JsonException or InvalidOperationException or FormatException or ArgumentOutOfRangeException)
         {
         }
         throw new BehaviorAiException("模型没有返回内容，请稍后重试。");
