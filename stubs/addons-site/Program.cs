@@ -47,7 +47,8 @@ var app = builder.Build();
 app.MapGet("/addons/{id}/latest.json", (string id) => Latest(id) is { } release ? Results.Json(release.Manifest) : Results.NotFound());
 app.MapGet("/downloads/{name}", (string name) =>
 {
-    var release = AddonCatalog.All.Select(a => Latest(a.Id)).FirstOrDefault(r => r?.Manifest.Download.Filename == name);
+    // A key-only add-on's package is never handed out: no key is ever accepted here.
+    var release = AddonCatalog.All.Where(a => !a.RequiresKey).Select(a => Latest(a.Id)).FirstOrDefault(r => r?.Manifest.Download.Filename == name);
     return release is null ? Results.NotFound() : Results.Bytes(release.Package, "application/zip");
 });
 app.MapPost("/api/keys/latest", async (HttpRequest http) =>
