@@ -44,13 +44,12 @@ internal static class BehaviorLegacyAnalysis {
       else if (BehaviorDataService.S(record, "context") == "combat") combat = true;
       if (kind == "player_cast") {
         var evt = BehaviorDataService.S(data, "event"); var id = BehaviorDataService.L(data, "spellID");
-        // Interrupted casts are only kept per spell and have no day-level counter.
         if (id is > 0 and <= int.MaxValue && evt is "UNIT_SPELLCAST_SUCCEEDED" or "UNIT_SPELLCAST_FAILED" or "UNIT_SPELLCAST_INTERRUPTED") {
           var spell = day.Spells.Find(s => s.SpellId == id);
           if (spell is null) day.Spells.Add(spell = new BehaviorSpell { SpellId = id });
           if (evt == "UNIT_SPELLCAST_SUCCEEDED") { counts.CastSuccesses++; spell.Successes++; }
           if (evt == "UNIT_SPELLCAST_FAILED") { counts.CastFailures++; spell.Failures++; }
-          if (evt == "UNIT_SPELLCAST_INTERRUPTED") spell.Interrupted++;
+          if (evt == "UNIT_SPELLCAST_INTERRUPTED") { counts.CastInterruptions++; spell.Interrupted++; }
         }
       }
       else if (kind == "death") {

@@ -67,7 +67,7 @@ public sealed class BehaviorTests : IDisposable
         var merged = hero.Days[0];
         Assert.True(merged.HasLegacyData);
         Assert.False(merged.HasZoneDetail);
-        Assert.Equal(2, merged.Counts.CastInterruptions);
+        Assert.Equal(3, merged.Counts.CastInterruptions);
         Assert.Equal(2, merged.Counts.Deaths);
         Assert.Equal(21, merged.Counts.CombatEntries);
         Assert.Equal(5300, merged.Counts.XpGained);
@@ -269,8 +269,8 @@ public sealed class BehaviorTests : IDisposable
         Assert.All(days, d => Assert.True(d.HasLegacyData && d.IsPartial));
         Assert.Equal((60d, 10d, 50d), (days[0].Counts.CollectedSeconds, days[0].Counts.UnknownCombatSeconds, days[0].Counts.CombatSeconds));
         Assert.Equal((1L, 50L, 1L), (days[0].Counts.CombatEntries, days[0].Counts.XpGained, days[0].Counts.QuestsAccepted));
-        // Interruptions stay per spell; the day-level counter is left at 0.
-        Assert.Equal((1L, 0L), (days[0].Spells.Single().Interrupted, days[0].Counts.CastInterruptions));
+        // An interruption counts both for its spell and for the day.
+        Assert.Equal((1L, 1L), (days[0].Spells.Single().Interrupted, days[0].Counts.CastInterruptions));
         // 5 s before the gap, 5 s before the pause, 15 s after it.
         Assert.Equal(25, days[1].Counts.CollectedSeconds);
         Assert.Equal((0L, 1L, 0L), (days[1].Counts.CombatEntries, days[1].Counts.CombatsCompleted, days[1].Counts.Deaths));
