@@ -205,7 +205,7 @@ public sealed partial class MainWindow
         ApplyEnabledState();
         progressBar.IsVisible = true;
         try { await action(); }
-        catch (OperationCanceledException) { SetStatus(exitRequested ? "正在安全退出…" : "操作已取消。"); }
+        catch (OperationCanceledException) when (Token.IsCancellationRequested) { SetStatus(exitRequested ? "正在安全退出…" : "操作已取消。"); }
         catch (Exception ex) { SetStatus(FriendlyError(ex), true); }
         finally
         {
@@ -254,7 +254,7 @@ public sealed partial class MainWindow
                 {
                     if (GameProcesses.IsGameRunning()) { pending.Add(addon.Id); rows[addon.Id].SetNotice("等待游戏退出后安装"); continue; }
                     try { await InstallOneAsync(addon, status); }
-                    catch (OperationCanceledException) { throw; }
+                    catch (OperationCanceledException) when (Token.IsCancellationRequested) { throw; }
                     catch (Exception ex)
                     {
                         // An install that fails after the game started is deferred rather than
@@ -264,7 +264,7 @@ public sealed partial class MainWindow
                     }
                 }
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (Token.IsCancellationRequested) { throw; }
             catch (Exception ex) { failures++; rows[addon.Id].SetNotice(FriendlyError(ex), true); }
         }
         // Set only after the whole loop. A cancelled or thrown run leaves lastCheck as it was, so
