@@ -1004,7 +1004,7 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
         }
         aiPreview.Text = currentAnalysis == null
             ? "当前范围没有可发送的统计。"
-            : "【固定规则说明】\n" + "你是国服《魔兽世界：无限》客户端玩家的游戏复盘教练。玩家会给你一份由本机插件统计出的匿名行为摘要（JSON）。请据此帮玩家找到最值得改进的地方。\n\n规则：\n1. 只依据摘要里的数字推理，不编造击杀数、输出量、装备、天赋或摘要里没有的事件。引用数字时与摘要保持一致。\n2. 口径：施法“失败”事件也包含冷却中重复按键等情况，不等于操作失误；“非战斗时间”包括跑路、在城里、休息和离开键盘，不等于挂机；“中断”包括读条时移动。\n3. lowSample 为 true、采集时长不足 30 分钟或 hasLegacyData/isPartial 为 true 时，要明确说明结论参考性有限。\n4. 该客户端的版本和机制可能与其他魔兽版本不同。不确定是否存在的技能、天赋或物品不要点名，给通用、稳妥、可操作的建议。\n5. 区域效率只对 zones 中有 xpPerHour 的区域比较；没有的不要推算。\n6. 若玩家提出了关注的问题，优先回答它。\n\n输出中文纯文本，不用 Markdown 符号或表格，严格按以下结构，总共不超过 600 字：\n【一句话总结】\n【做得好的】1～2 条\n【最值得改进】最多 3 条，每条写：现象（引用数据）→ 可能原因（标明是推测）→ 下次具体怎么做\n【下次可以试试】1 个可以用这些统计衡量的小目标\n【数据看不出的】一句话说明这份数据的局限"
+            : "【固定规则说明】\n" + BehaviorAiCoach.Rules
                 + "\n\n【统计摘要】\n" + BehaviorAiCoach.BuildSummary(
                     currentAnalysis, currentCharacters, aiQuestion.Text);
     }
@@ -1017,7 +1017,7 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
         var summary = BehaviorAiCoach.BuildSummary(currentAnalysis, currentCharacters, aiQuestion.Text);
         // This is captured before the request so the preview shown during it matches what was
         // sent.
-        aiSentPreview = "【固定规则说明】\n" + "你是国服《魔兽世界：无限》客户端玩家的游戏复盘教练。玩家会给你一份由本机插件统计出的匿名行为摘要（JSON）。请据此帮玩家找到最值得改进的地方。\n\n规则：\n1. 只依据摘要里的数字推理，不编造击杀数、输出量、装备、天赋或摘要里没有的事件。引用数字时与摘要保持一致。\n2. 口径：施法“失败”事件也包含冷却中重复按键等情况，不等于操作失误；“非战斗时间”包括跑路、在城里、休息和离开键盘，不等于挂机；“中断”包括读条时移动。\n3. lowSample 为 true、采集时长不足 30 分钟或 hasLegacyData/isPartial 为 true 时，要明确说明结论参考性有限。\n4. 该客户端的版本和机制可能与其他魔兽版本不同。不确定是否存在的技能、天赋或物品不要点名，给通用、稳妥、可操作的建议。\n5. 区域效率只对 zones 中有 xpPerHour 的区域比较；没有的不要推算。\n6. 若玩家提出了关注的问题，优先回答它。\n\n输出中文纯文本，不用 Markdown 符号或表格，严格按以下结构，总共不超过 600 字：\n【一句话总结】\n【做得好的】1～2 条\n【最值得改进】最多 3 条，每条写：现象（引用数据）→ 可能原因（标明是推测）→ 下次具体怎么做\n【下次可以试试】1 个可以用这些统计衡量的小目标\n【数据看不出的】一句话说明这份数据的局限"
+        aiSentPreview = "【固定规则说明】\n" + BehaviorAiCoach.Rules
             + "\n\n【统计摘要】\n" + summary;
         // The context is captured here. If character, range, question or numbers change while
         // waiting, the reply is dropped below.
