@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MiteTec.Core;
 
 public sealed class BehaviorPeriodStats

@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 namespace MiteTec.Core;
 /// <summary>
 /// Snapshot for display. LatestSavedAt is null when no save time is known, while RefreshedAt is

@@ -1,4 +1,3 @@
-using System.Linq;
 namespace MiteTec.Core;
 public static class GamePaths {
   /// <summary>

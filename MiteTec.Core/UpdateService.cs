@@ -1,8 +1,6 @@
 using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

@@ -1,12 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -570,7 +564,7 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
         foreach (var row in rows)
         {
             var value = row.Value(current);
-            var previousValue = previous == null ? (double?)null : row.Value(previous);
+            var previousValue = previous == null ? null : row.Value(previous);
             var rowGrid = new Grid { ColumnDefinitions = new("2*,*,*,*"), ColumnSpacing = 12 };
             rowGrid.Children.Add(Label(row.Name, 13, true));
             var cell = Label(value == null ? "—" : row.Format(value.Value), 13, true, Blue);

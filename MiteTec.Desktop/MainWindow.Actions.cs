@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -745,7 +744,7 @@ public sealed partial class MainWindow
             details.IsEnabled = enabled && status?.Latest is not null;
             keyButton.IsEnabled = enabled;
             install.IsEnabled = canStart; install.Background = canStart ? MainWindow.Accent : MainWindow.Raised; install.Foreground = canStart ? MainWindow.OnAccent : MainWindow.Ink; install.BorderBrush = canStart ? MainWindow.Accent : MainWindow.Line;
-            bool hasBackup = false;
+            bool hasBackup;
             // Any exception from HasBackup counts as no backup. This runs on every enabled-state
             // refresh.
             try { hasBackup = owner.service.HasBackup(Addon, owner.settings.GameDirectory); } catch { hasBackup = false; }

@@ -1,17 +1,9 @@
-using System;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Threading;
-using System.Threading.Tasks;
-using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using MiteTec.Core;
-using Velopack;
-using Velopack.Sources;
 
 namespace MiteTec.Desktop;
 

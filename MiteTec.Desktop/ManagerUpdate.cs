@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using MiteTec.Core;
 using Velopack;
-using Velopack.Locators;
 using Velopack.Sources;
 
 namespace MiteTec.Desktop;

@@ -17,7 +17,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
 using MiteTec.Core;
 
 if (args.Length != 2)
