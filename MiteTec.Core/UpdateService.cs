@@ -279,7 +279,7 @@ public sealed class UpdateService : IDisposable
             request.Content = new ByteArrayContent(json);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         }
-        request.Headers.UserAgent.ParseAdd("MiteTec/0.4.0");
+        request.Headers.UserAgent.ParseAdd("MiteTec/" + ManagerVersion.Current);
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
         // Reading only the headers first lets the size cap apply while streaming instead of after
         // buffering the whole body.
