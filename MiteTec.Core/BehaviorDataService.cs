@@ -415,14 +415,14 @@ public sealed class BehaviorDataService
     internal static BehaviorDay MergeDay(string date, IEnumerable<BehaviorDay> source)
     {
         var merged = new BehaviorDay { Date = date };
-        var source2 = source.ToList();
+        var days = source.ToList();
         // A merged day has zone detail only when every part has it.
-        merged.HasZoneDetail = source2.Count > 0 && source2.All(d => d.HasZoneDetail);
-        foreach (var day in source2) { Add(merged.Counts, day.Counts); merged.IsPartial |= day.IsPartial; merged.HasLegacyData |= day.HasLegacyData; merged.DetailDropped += day.DetailDropped; }
+        merged.HasZoneDetail = days.Count > 0 && days.All(d => d.HasZoneDetail);
+        foreach (var day in days) { Add(merged.Counts, day.Counts); merged.IsPartial |= day.IsPartial; merged.HasLegacyData |= day.HasLegacyData; merged.DetailDropped += day.DetailDropped; }
         // When the same spell or map has several names, the last non-empty one in source order is
         // kept.
-        foreach (var group in source2.SelectMany(d => d.Spells).GroupBy(s => s.SpellId)) merged.Spells.Add(new BehaviorSpell { SpellId = group.Key, Name = group.Select(s => s.Name).LastOrDefault(n => n.Length > 0) ?? "", Successes = group.Sum(s => s.Successes), Failures = group.Sum(s => s.Failures), Interrupted = group.Sum(s => s.Interrupted) });
-        foreach (var group in source2.SelectMany(d => d.Zones).GroupBy(z => z.MapId)) merged.Zones.Add(new BehaviorZone { MapId = group.Key, Name = group.Select(z => z.Name).LastOrDefault(n => n.Length > 0) ?? "", Seconds = group.Sum(z => z.Seconds), Visits = group.Sum(z => z.Visits), XpGained = group.Sum(z => z.XpGained), Deaths = group.Sum(z => z.Deaths), CombatEntries = group.Sum(z => z.CombatEntries) });
+        foreach (var group in days.SelectMany(d => d.Spells).GroupBy(s => s.SpellId)) merged.Spells.Add(new BehaviorSpell { SpellId = group.Key, Name = group.Select(s => s.Name).LastOrDefault(n => n.Length > 0) ?? "", Successes = group.Sum(s => s.Successes), Failures = group.Sum(s => s.Failures), Interrupted = group.Sum(s => s.Interrupted) });
+        foreach (var group in days.SelectMany(d => d.Zones).GroupBy(z => z.MapId)) merged.Zones.Add(new BehaviorZone { MapId = group.Key, Name = group.Select(z => z.Name).LastOrDefault(n => n.Length > 0) ?? "", Seconds = group.Sum(z => z.Seconds), Visits = group.Sum(z => z.Visits), XpGained = group.Sum(z => z.XpGained), Deaths = group.Sum(z => z.Deaths), CombatEntries = group.Sum(z => z.CombatEntries) });
         return merged;
     }
 

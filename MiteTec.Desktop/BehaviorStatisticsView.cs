@@ -24,7 +24,6 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
     private static readonly IBrush OnAccent = Brush.Parse("#0B1030");
     private static readonly IBrush WarnText = Brush.Parse("#F2B35C");
     private static readonly IBrush WarnFill = Brush.Parse("#2A2316");
-    private static readonly IBrush Warn = WarnText;
     private static readonly IBrush Positive = Brush.Parse("#70DDB0");
     private static readonly IBrush PositiveFill = Brush.Parse("#102C26");
 
@@ -419,16 +418,16 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
             ("死亡", Number(counts.Sum(x => x.Deaths)), "已记录的角色死亡事件")
         };
         var metricGrid = new Grid { ColumnSpacing = 14, RowSpacing = 14 };
-        foreach (var metric in metrics)
+        foreach (var (title, value, detail) in metrics)
         {
             metricGrid.Children.Add(Surface(new StackPanel
             {
                 Spacing = 9,
                 Children =
                 {
-                    Label(metric.Item1, 13, true, Muted),
-                    Label(metric.Item2, 27, true, Blue),
-                    Label(metric.Item3, 12, false, Muted)
+                    Label(title, 13, true, Muted),
+                    Label(value, 27, true, Blue),
+                    Label(detail, 12, false, Muted)
                 }
             }, new Thickness(16)));
         }
@@ -935,7 +934,7 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
             aiStatus.Text = "设置未能保存，请检查软件状态目录权限。本次仍可使用当前填写的内容。";
-            aiStatus.Foreground = Warn;
+            aiStatus.Foreground = WarnText;
         }
     }
 
@@ -1044,7 +1043,7 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
             if (!disposed && context == aiContext)
             {
                 aiStatus.Text = ex.Message;
-                aiStatus.Foreground = Warn;
+                aiStatus.Foreground = WarnText;
             }
         }
         catch (Exception)
@@ -1052,7 +1051,7 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
             if (!disposed && context == aiContext)
             {
                 aiStatus.Text = "生成失败，请稍后重试。";
-                aiStatus.Foreground = Warn;
+                aiStatus.Foreground = WarnText;
             }
         }
         finally
