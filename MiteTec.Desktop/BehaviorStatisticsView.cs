@@ -931,7 +931,7 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
                 aiStatus.Foreground = Muted;
             }
         }
-        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             aiStatus.Text = "设置未能保存，请检查软件状态目录权限。本次仍可使用当前填写的内容。";
             aiStatus.Foreground = WarnText;
@@ -1025,7 +1025,7 @@ public sealed class BehaviorStatisticsView : UserControl, IDisposable
         {
             // A failed save must not block the request, which still uses the fields as read.
             try { aiStore.Save(settings); }
-            catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
             var text = await BehaviorAiCoach.AskAsync(settings, summary, null, cancellation.Token);
             if (disposed || context != aiContext || cancellation.IsCancellationRequested) return;
             aiResult.Text = text;

@@ -25,7 +25,7 @@ public sealed partial class MainWindow
         var root = new Grid { RowDefinitions = new RowDefinitions("*,Auto"), Margin = new Thickness(24, 22, 24, 16), RowSpacing = 14 };
         var panel = new StackPanel { Spacing = 16 };
         var heading = new StackPanel { Spacing = 4 };
-        heading.Children.Add(new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, Children = { Text("我的无限", 22, true), new Border { Background = Raised, CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3), VerticalAlignment = VerticalAlignment.Center, Child = Text("v0.9.0", 11, true, Muted) } } });
+        heading.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { Text("我的无限", 22, true), new Border { Background = Raised, CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3), VerticalAlignment = VerticalAlignment.Center, Child = Text("v0.9.0", 11, true, Muted) } } });
         heading.Children.Add(Text("选择国服《魔兽世界：无限》安装目录，勾选需要管理的插件。", 13, false, Muted));
         panel.Children.Add(heading);
 
@@ -64,7 +64,7 @@ public sealed partial class MainWindow
         var error = Text(message ?? "", 12, false, Warning);
         error.IsVisible = !string.IsNullOrWhiteSpace(message);
         fields.Children.Add(error);
-        var save = MakeButton("保存并开始", SaveSetupAsync, true); var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, Children = { save } };
+        var save = MakeButton("保存并开始", SaveSetupAsync, true); var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { save } };
         // ShowDashboard builds fresh rows showing "waiting", so cancel also re-runs a check to
         // fill them.
         if (wasDashboard) actions.Children.Add(MakeButton("取消", async () => { ShowDashboard(); await RunAsync(() => CheckAndUpdateAsync(settings.AutoUpdate)); }));
@@ -131,17 +131,17 @@ public sealed partial class MainWindow
         rows.Clear(); mutationControls.Clear();
         var root = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto"), Margin = new Thickness(24, 18, 24, 14), RowSpacing = 12 };
         var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
-        var title = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center, Children = { Text("我的无限", 20, true), new Border { Background = Raised, CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3), VerticalAlignment = VerticalAlignment.Center, Child = Text("v0.9.0", 11, true, Muted) } } };
+        var title = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center, Children = { Text("我的无限", 20, true), new Border { Background = Raised, CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 3), VerticalAlignment = VerticalAlignment.Center, Child = Text("v0.9.0", 11, true, Muted) } } };
         var website = MakeButton("官网", () => OpenLinkAsync("https://addons.example/manager/"), false, true);
         var check = MakeButton("检查更新", () => RunAsync(() => CheckAndUpdateAsync(settings.AutoUpdate)), true);
         mutationControls.Add(check);
-        var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center, Children = { website, check } };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center, Children = { website, check } };
         top.Children.Add(title); Grid.SetColumn(actions, 1); top.Children.Add(actions);
         root.Children.Add(top);
 
         var content = new StackPanel { Spacing = 10 };
         var card = new Grid { RowDefinitions = new RowDefinitions("Auto,Auto"), ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12, RowSpacing = 8 };
-        var gamePath = new TextBlock { Text = settings.GameDirectory, FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Ink, VerticalAlignment = VerticalAlignment.Center, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, [ToolTip.TipProperty] = GamePaths.AddonsDirectory(settings.GameDirectory) };
+        var gamePath = new TextBlock { Text = settings.GameDirectory, FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Ink, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, [ToolTip.TipProperty] = GamePaths.AddonsDirectory(settings.GameDirectory) };
         var pathLine = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 8 };
         var gameLabel = Text("游戏目录", 12, false, Muted); gameLabel.VerticalAlignment = VerticalAlignment.Center;
         pathLine.Children.Add(gameLabel);
@@ -416,7 +416,7 @@ public sealed partial class MainWindow
             }
         }, true);
         cancelBtn = MakeButton("取消", () => { dialog.Close(); return Task.CompletedTask; });
-        var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
         if (existing is not null)
         {
             removeBtn = MakeButton("移除 Key", () =>
@@ -502,7 +502,7 @@ public sealed partial class MainWindow
         try
         {
         string notes = $"适配：{release.Compatibility.Product} · {release.Compatibility.Client}\n\n本版变化\n" + string.Join("\n", release.Changes.Select(x => "• " + x)) + "\n\n验证范围\n" + string.Join("\n", release.Validation.Select(x => "• " + x));
-        var box = new TextBox { IsReadOnly = true, AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 260, Background = Well, BorderBrush = Line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12), FontSize = 12, Foreground = Ink, Text = notes };
+        var box = new TextBox { IsReadOnly = true, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 260, Background = Well, BorderBrush = Line, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12), FontSize = 12, Foreground = Ink, Text = notes };
         ScrollViewer.SetVerticalScrollBarVisibility(box, Avalonia.Controls.Primitives.ScrollBarVisibility.Auto);
         var dialog = new Window { Title = addon.DisplayName + " v" + release.Version, Width = 520, SizeToContent = SizeToContent.Height, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Bg };
         var close = MakeButton("关闭", () => { dialog.Close(); return Task.CompletedTask; }, true); close.HorizontalAlignment = HorizontalAlignment.Right;
@@ -553,7 +553,7 @@ public sealed partial class MainWindow
     private async Task<bool> ConfirmAsync(string title, string message)
     {
         var dialog = new Window { Title = title, Width = 460, SizeToContent = SizeToContent.Height, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Bg };
-        var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
         actions.Children.Add(MakeButton("取消", () => { dialog.Close(false); return Task.CompletedTask; }));
         actions.Children.Add(MakeButton("确认恢复", () => { dialog.Close(true); return Task.CompletedTask; }, true));
         dialog.Content = new StackPanel { Margin = new Thickness(24), Spacing = 18, Children = { Text(title, 20, true), Text(message, 14), actions } };
@@ -641,16 +641,16 @@ public sealed partial class MainWindow
                 if (managed.IsChecked == true && owner.settings.AutoUpdate) await owner.RunAsync(() => owner.CheckAndUpdateAsync(true));
             };
             versionText = new TextBlock { Text = "等待检查", FontSize = 12, Foreground = Muted, VerticalAlignment = VerticalAlignment.Center };
-            notice = new TextBlock { Text = managed.IsChecked == true ? addon.Description : "未勾选，不自动维护", FontSize = 12, Foreground = Muted, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
-            var titleBlock = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10, Children = { managed, versionText } };
+            notice = new TextBlock { Text = managed.IsChecked == true ? addon.Description : "未勾选，不自动维护", FontSize = 12, Foreground = Muted, TextTrimming = TextTrimming.CharacterEllipsis };
+            var titleBlock = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Children = { managed, versionText } };
             var text = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Center, Children = { titleBlock, notice } };
             details = MakeButton("说明", () => { var latest = status?.Latest; return latest is null ? Task.CompletedTask : owner.ShowNotesAsync(Addon, latest); }, false, true); details.IsVisible = false;
-            restore = MainWindow.MakeButton("恢复", () => owner.RestoreRequestedAsync(this), false, true);
+            restore = MakeButton("恢复", () => owner.RestoreRequestedAsync(this), false, true);
             restore.IsVisible = false;
-            keyButton = MainWindow.MakeButton("输入 Key", () => owner.UnlockKeyRequestedAsync(this), false, true);
+            keyButton = MakeButton("输入 Key", () => owner.UnlockKeyRequestedAsync(this), false, true);
             keyButton.IsVisible = addon.RequiresKey;
             install = MakeButton("下载", () => owner.InstallRequestedAsync(this), false, true);
-            var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center, Children = { details, restore, keyButton, install } };
+            var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center, Children = { details, restore, keyButton, install } };
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
             row.Children.Add(text);
             Grid.SetColumn(actions, 1);
@@ -722,7 +722,7 @@ public sealed partial class MainWindow
             ApplyEnabledState(!owner.busy);
         }
 
-        public void SetNotice(string message, bool error = false) { notice.Text = message; notice.Foreground = error ? MainWindow.Warning : MainWindow.Muted; }
+        public void SetNotice(string message, bool error = false) { notice.Text = message; notice.Foreground = error ? Warning : Muted; }
 
         private void RefreshIdleNotice()
         {
@@ -743,7 +743,7 @@ public sealed partial class MainWindow
             managed.IsEnabled = enabled;
             details.IsEnabled = enabled && status?.Latest is not null;
             keyButton.IsEnabled = enabled;
-            install.IsEnabled = canStart; install.Background = canStart ? MainWindow.Accent : MainWindow.Raised; install.Foreground = canStart ? MainWindow.OnAccent : MainWindow.Ink; install.BorderBrush = canStart ? MainWindow.Accent : MainWindow.Line;
+            install.IsEnabled = canStart; install.Background = canStart ? Accent : Raised; install.Foreground = canStart ? OnAccent : Ink; install.BorderBrush = canStart ? Accent : Line;
             bool hasBackup;
             // Any exception from HasBackup counts as no backup. This runs on every enabled-state
             // refresh.

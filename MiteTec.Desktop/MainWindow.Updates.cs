@@ -74,7 +74,7 @@ public sealed partial class MainWindow
         Grid.SetColumn(managerNotice, 1);
         notice.Children.Add(managerNotice);
 
-        var actions = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center, Children = { managerCheck, managerRestart } };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center, Children = { managerCheck, managerRestart } };
         var panel = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
         panel.Children.Add(notice);
         Grid.SetColumn(actions, 1);

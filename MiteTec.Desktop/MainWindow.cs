@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
     }
 
     private static TextBlock Text(string value, double size = 14, bool bold = false, IBrush? color = null) => new()
-    { Text = value, FontSize = size, FontWeight = bold ? FontWeight.SemiBold : FontWeight.Normal, Foreground = color ?? Ink, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+    { Text = value, FontSize = size, FontWeight = bold ? FontWeight.SemiBold : FontWeight.Normal, Foreground = color ?? Ink, TextWrapping = TextWrapping.Wrap };
 
     private static Button MakeButton(string label, Func<Task> action, bool primary = false, bool compact = false)
     {
