@@ -103,7 +103,7 @@ public sealed class BehaviorDataService
                 if (after.Length != length || after.LastWriteTimeUtc != changed) throw new InvalidDataException();
                 var root = BehaviorLuaReader.Parse(raw);
                 // A missing schema counts as 1.
-                if (N(root, "schema", 1) != 1) throw new InvalidDataException();
+                if (Number(root, "schema", 1) != 1) throw new InvalidDataException();
                 // The id is the hash of the save path relative to the game folder, with separators
                 // normalised to '/'. The same file therefore maps to the same character on every
                 // refresh.
@@ -281,30 +281,30 @@ public sealed class BehaviorDataService
         var result = new ParsedCharacter();
         // Sessions are ordered by start time so the level and class of the latest session win.
         // Levels outside 1..1000 and unknown classes are ignored.
-        var sessions = Items(D(root, "sessions")).OrderBy(x => N(x, "startedAt"))
+        var sessions = Items(Table(root, "sessions")).OrderBy(x => Number(x, "startedAt"))
             .ToList();
         foreach (var session in sessions)
         {
-            var character = D(session, "character");
-            double level = N(character, "level");
+            var character = Table(session, "character");
+            double level = Number(character, "level");
             if (level is >= 1 and <= 1000) result.Level = (int)level;
-            string name = S(character, "class");
+            string name = Text(character, "class");
             if (ClassNames.ContainsKey(name)) result.Class = name;
         }
-        var aggregate = D(root, "behavior");
+        var aggregate = Table(root, "behavior");
         bool hasAggregate = aggregate.Count != 0;
         if (hasAggregate)
         {
             // The aggregate must declare the same day basis as DayOffset, or its dates would not
             // line up with legacy dates.
-            if (N(aggregate, "schema") != 1 || S(aggregate, "dayBasis") != "UTC+08:00") throw new InvalidDataException();
-            string generation = S(aggregate, "generation");
+            if (Number(aggregate, "schema") != 1 || Text(aggregate, "dayBasis") != "UTC+08:00") throw new InvalidDataException();
+            string generation = Text(aggregate, "generation");
             // A numeric generation is turned into its round-trip "R" text, so the same number
             // always hashes to the same key.
             if (generation.Length == 0 && aggregate.GetValueOrDefault("generation") is double number)
                 generation = number.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
             if (generation.Length is < 1 or > 128) throw new InvalidDataException();
-            var days = D(aggregate, "days");
+            var days = Table(aggregate, "days");
             if (days.Count > 100) throw new InvalidDataException();
             foreach (var item in days)
             {
@@ -324,10 +324,10 @@ public sealed class BehaviorDataService
             // A session that carries its own behavior table is already inside the aggregate. Only
             // its prefix is recorded, so older per-session rows are removed at merge time. Other
             // sessions go through legacy analysis instead.
-            if (D(session, "behavior").Count > 0 && hasAggregate) result.CoveredSessionPrefixes.Add(id + ":session:" + Hash(S(session, "id")) + ":");
+            if (Table(session, "behavior").Count > 0 && hasAggregate) result.CoveredSessionPrefixes.Add(id + ":session:" + Hash(Text(session, "id")) + ":");
             else foreach (var legacy in BehaviorLegacyAnalysis.Read(session, token))
             {
-                string sessionId = S(session, "id");
+                string sessionId = Text(session, "id");
                 // The session id is checked only when legacy analysis yields a day, since only
                 // then does it become part of a key.
                 if (sessionId.Length is < 1 or > 128) throw new InvalidDataException();
@@ -340,42 +340,42 @@ public sealed class BehaviorDataService
 
     internal static BehaviorDay ReadDay(string date, Dictionary<string, object?> raw)
     {
-        var time = D(raw, "time"); var counts = D(raw, "counts");
+        var time = Table(raw, "time"); var counts = Table(raw, "counts");
         if (time.Count == 0 || counts.Count == 0) throw new InvalidDataException();
         foreach (string key in new[] { "observedSeconds", "combatSeconds", "nonCombatSeconds", "pausedSeconds", "unknownCombatSeconds" })
             if (!time.TryGetValue(key, out object? value) || value is null) throw new InvalidDataException();
-            else N(time, key);
+            else Number(time, key);
         foreach (string key in new[] { "combatsEntered", "combatsCompleted", "deaths", "castsStarted", "castsSucceeded", "castsFailed", "castsInterrupted", "questsAccepted", "questsTurnedIn", "levelsGained", "xpGained" })
             if (!counts.TryGetValue(key, out object? value) || value is null) throw new InvalidDataException();
-            else L(counts, key);
+            else Integer(counts, key);
         var day = new BehaviorDay { Date = date, Counts = new BehaviorCounts {
-            CollectedSeconds = N(time, "observedSeconds"), CombatSeconds = N(time, "combatSeconds"), NonCombatSeconds = N(time, "nonCombatSeconds"), UnknownCombatSeconds = N(time, "unknownCombatSeconds"),
-            CombatEntries = L(counts, "combatsEntered"), CombatsCompleted = L(counts, "combatsCompleted"), Deaths = L(counts, "deaths"), CastSuccesses = L(counts, "castsSucceeded"),
-            CastFailures = L(counts, "castsFailed"), CastInterruptions = L(counts, "castsInterrupted"), QuestsAccepted = L(counts, "questsAccepted"), QuestsTurnedIn = L(counts, "questsTurnedIn"), XpGained = L(counts, "xpGained"), LevelsGained = L(counts, "levelsGained") }};
+            CollectedSeconds = Number(time, "observedSeconds"), CombatSeconds = Number(time, "combatSeconds"), NonCombatSeconds = Number(time, "nonCombatSeconds"), UnknownCombatSeconds = Number(time, "unknownCombatSeconds"),
+            CombatEntries = Integer(counts, "combatsEntered"), CombatsCompleted = Integer(counts, "combatsCompleted"), Deaths = Integer(counts, "deaths"), CastSuccesses = Integer(counts, "castsSucceeded"),
+            CastFailures = Integer(counts, "castsFailed"), CastInterruptions = Integer(counts, "castsInterrupted"), QuestsAccepted = Integer(counts, "questsAccepted"), QuestsTurnedIn = Integer(counts, "questsTurnedIn"), XpGained = Integer(counts, "xpGained"), LevelsGained = Integer(counts, "levelsGained") }};
         // Collected time may be at most one day plus one second. The parts may exceed it by 2
         // seconds, e.g. collected 100 allows combat+noncombat+unknown up to 102 but rejects 103.
         if (day.Counts.CollectedSeconds > 86401 || day.Counts.CombatSeconds + day.Counts.NonCombatSeconds + day.Counts.UnknownCombatSeconds > day.Counts.CollectedSeconds + 2) throw new InvalidDataException();
         ValidateCounts(day.Counts);
-        var quality = D(raw, "quality");
+        var quality = Table(raw, "quality");
         foreach (string key in new[] { "xpGaps", "unknownMapSeconds", "detailDropped" })
             if (!quality.TryGetValue(key, out object? value) || value is null) throw new InvalidDataException();
-            else N(quality, key);
-        day.DetailDropped = L(quality, "detailDropped");
+            else Number(quality, key);
+        day.DetailDropped = Integer(quality, "detailDropped");
         // Any quality field other than detailDropped that is positive or true marks the day as
         // partial.
         day.IsPartial = quality.Any(kv => kv.Key != "detailDropped" && (kv.Value is double d && d > 0 || kv.Value is bool b && b));
-        foreach (var (key, value) in Limited(D(raw, "spells"))) { long id = Id(key); if (value is not Dictionary<string, object?> row) throw new InvalidDataException(); day.Spells.Add(new BehaviorSpell { SpellId = id, Name = Label(S(row, "name")), Successes = L(row, "succeeded"), Failures = L(row, "failed"), Interrupted = L(row, "interrupted") }); }
-        foreach (var (key, value) in Limited(D(raw, "maps"))) { long id = Id(key); if (value is not Dictionary<string, object?> row) throw new InvalidDataException(); day.Zones.Add(new BehaviorZone { MapId = id, Name = Label(S(row, "name")), Seconds = N(row, "seconds"), Visits = L(row, "visits"), XpGained = L(row, "xpGained"), Deaths = L(row, "deaths"), CombatEntries = L(row, "combatsEntered") }); }
+        foreach (var (key, value) in Limited(Table(raw, "spells"))) { long id = Id(key); if (value is not Dictionary<string, object?> row) throw new InvalidDataException(); day.Spells.Add(new BehaviorSpell { SpellId = id, Name = Label(Text(row, "name")), Successes = Integer(row, "succeeded"), Failures = Integer(row, "failed"), Interrupted = Integer(row, "interrupted") }); }
+        foreach (var (key, value) in Limited(Table(raw, "maps"))) { long id = Id(key); if (value is not Dictionary<string, object?> row) throw new InvalidDataException(); day.Zones.Add(new BehaviorZone { MapId = id, Name = Label(Text(row, "name")), Seconds = Number(row, "seconds"), Visits = Integer(row, "visits"), XpGained = Integer(row, "xpGained"), Deaths = Integer(row, "deaths"), CombatEntries = Integer(row, "combatsEntered") }); }
         // Collector 0.2.1 and later writes these three figures on every map row.
-        var maps = D(raw, "maps").Values.OfType<Dictionary<string, object?>>().ToList();
+        var maps = Table(raw, "maps").Values.OfType<Dictionary<string, object?>>().ToList();
         day.HasZoneDetail = maps.Count > 0 && maps.All(row => new[] { "xpGained", "deaths", "combatsEntered" }.All(row.ContainsKey));
         ValidateDay(day);
         return day;
     }
 
-    internal static Dictionary<string, object?> D(Dictionary<string, object?> obj, string key) => obj.GetValueOrDefault(key) as Dictionary<string, object?> ?? new Dictionary<string, object?>(StringComparer.Ordinal);
-    internal static string S(Dictionary<string, object?> obj, string key) => obj.GetValueOrDefault(key) as string ?? "";
-    internal static double N(Dictionary<string, object?> obj, string key, double fallback = 0)
+    internal static Dictionary<string, object?> Table(Dictionary<string, object?> obj, string key) => obj.GetValueOrDefault(key) as Dictionary<string, object?> ?? new Dictionary<string, object?>(StringComparer.Ordinal);
+    internal static string Text(Dictionary<string, object?> obj, string key) => obj.GetValueOrDefault(key) as string ?? "";
+    internal static double Number(Dictionary<string, object?> obj, string key, double fallback = 0)
     {
         if (!obj.TryGetValue(key, out object? value) || value is null) return fallback;
         // 9_007_199_254_740_991 is 2^53 − 1, the largest integer a double holds exactly.
@@ -385,8 +385,8 @@ public sealed class BehaviorDataService
     /// <summary>
     /// Fractions are rejected, so the cast to long never truncates.
     /// </summary>
-    internal static long L(Dictionary<string, object?> obj, string key) { double value = N(obj, key); if (value != Math.Truncate(value)) throw new InvalidDataException(); return (long)value; }
-    internal static bool B(Dictionary<string, object?> obj, string key) => obj.GetValueOrDefault(key) is bool b && b;
+    internal static long Integer(Dictionary<string, object?> obj, string key) { double value = Number(obj, key); if (value != Math.Truncate(value)) throw new InvalidDataException(); return (long)value; }
+    internal static bool Flag(Dictionary<string, object?> obj, string key) => obj.GetValueOrDefault(key) is bool b && b;
     /// <summary>
     /// Entries with numeric keys come first in index order, and all other keys sort last. Values
     /// that are not tables are skipped.

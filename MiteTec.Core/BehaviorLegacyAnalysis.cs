@@ -6,17 +6,17 @@ internal static class BehaviorLegacyAnalysis {
   /// throws InvalidDataException on more than 20000 records or on bad times.
   /// </summary>
   internal static List<BehaviorDay> Read(Dictionary<string, object?> session, CancellationToken token) {
-    var records = BehaviorDataService.D(session, "records");
+    var records = BehaviorDataService.Table(session, "records");
     if (records.Count > 20000) throw new InvalidDataException();
     var items = BehaviorDataService.Items(records).ToList(); if (items.Count == 0) return [];
-    var epoch = BehaviorDataService.N(session, "startedAt", 0);
+    var epoch = BehaviorDataService.Number(session, "startedAt", 0);
     _ = BehaviorDataService.DayAt(epoch);
     var days = new Dictionary<string, BehaviorDay>(StringComparer.Ordinal);
     var collecting = true; var dead = false; bool? combat = null; double? last = null;
     long? mapId = null; long? level = null; long? xp = null; long? max = null; long? peakLevel = null;
     foreach (var record in items) {
       token.ThrowIfCancellationRequested();
-      var time = BehaviorDataService.N(record, "t", 0);
+      var time = BehaviorDataService.Number(record, "t", 0);
       // Times are seconds after startedAt, at most 30 days (2592000), and never decreasing.
       // AddInterval and the day order depend on that.
       if (time > 2592000 || last.HasValue && time < last.Value) throw new InvalidDataException();
@@ -25,8 +25,8 @@ internal static class BehaviorLegacyAnalysis {
       if (last.HasValue && collecting && time - last.Value <= 15) AddInterval(last.Value, time);
       var day = DayFor(time);
       var counts = day.Counts;
-      var data = BehaviorDataService.D(record, "data");
-      var kind = BehaviorDataService.S(record, "kind");
+      var data = BehaviorDataService.Table(record, "data");
+      var kind = BehaviorDataService.Text(record, "kind");
       last = time;
       // A pause resets all tracked state, so no XP, level or zone delta is measured across it. Its
       // own time still becomes the next interval's start.
@@ -34,16 +34,16 @@ internal static class BehaviorLegacyAnalysis {
       if (!collecting) continue;
       if (kind == "combat") {
         // A repeated enter or an unmatched leave is not counted.
-        var phase = BehaviorDataService.S(data, "phase"); if (phase == "enter" && combat is not true) counts.CombatEntries++;
+        var phase = BehaviorDataService.Text(data, "phase"); if (phase == "enter" && combat is not true) counts.CombatEntries++;
         if (phase == "leave" && combat is true) counts.CombatsCompleted++;
         if (phase == "enter") combat = true; if (phase == "leave") combat = false;
       }
       // An explicit flag wins. Otherwise a "combat" context implies combat. With neither, the
       // previous state stays.
       if (data.GetValueOrDefault("combat") is bool inCombat) combat = inCombat;
-      else if (BehaviorDataService.S(record, "context") == "combat") combat = true;
+      else if (BehaviorDataService.Text(record, "context") == "combat") combat = true;
       if (kind == "player_cast") {
-        var evt = BehaviorDataService.S(data, "event"); var id = BehaviorDataService.L(data, "spellID");
+        var evt = BehaviorDataService.Text(data, "event"); var id = BehaviorDataService.Integer(data, "spellID");
         if (id is > 0 and <= int.MaxValue && evt is "UNIT_SPELLCAST_SUCCEEDED" or "UNIT_SPELLCAST_FAILED" or "UNIT_SPELLCAST_INTERRUPTED") {
           var spell = day.Spells.Find(s => s.SpellId == id);
           if (spell is null) day.Spells.Add(spell = new BehaviorSpell { SpellId = id });
@@ -54,28 +54,28 @@ internal static class BehaviorLegacyAnalysis {
       }
       else if (kind == "death") {
         // Repeated deaths count once until PLAYER_ALIVE or PLAYER_UNGHOST clears the flag.
-        var evt = BehaviorDataService.S(data, "event"); if (evt == "PLAYER_DEAD" && !dead) { counts.Deaths++; dead = true; }
+        var evt = BehaviorDataService.Text(data, "event"); if (evt == "PLAYER_DEAD" && !dead) { counts.Deaths++; dead = true; }
         if (evt is "PLAYER_ALIVE" or "PLAYER_UNGHOST") dead = false;
       }
       else if (kind == "quest") {
-        if (BehaviorDataService.S(data, "event") == "QUEST_ACCEPTED") counts.QuestsAccepted++;
-        if (BehaviorDataService.S(data, "event") == "QUEST_TURNED_IN") counts.QuestsTurnedIn++;
+        if (BehaviorDataService.Text(data, "event") == "QUEST_ACCEPTED") counts.QuestsAccepted++;
+        if (BehaviorDataService.Text(data, "event") == "QUEST_TURNED_IN") counts.QuestsTurnedIn++;
       }
       else if (kind == "level") {
-        var current = BehaviorDataService.L(data, "level");
+        var current = BehaviorDataService.Integer(data, "level");
         // The first level seen counts as one gain. After that, gains are rises over the peak (peak
         // 10, level 12 adds 2). A lower level adds nothing but lowers the peak.
         if (current is > 0 and <= 1000) { if (peakLevel is { } p && current > p) counts.LevelsGained += current - p; else if (peakLevel is null) counts.LevelsGained++; peakLevel = current; }
       }
       else if (kind == "snapshot") {
-        var map = BehaviorDataService.L(data, "mapID");
+        var map = BehaviorDataService.Integer(data, "mapID");
         // A visit is counted on each change of map. An invalid map clears mapId, so the following
         // time goes to no zone.
         if (map is > 0 and <= int.MaxValue) { if (mapId != map) VisitZone(day, map).Visits++; mapId = map; } else mapId = null;
         if (data.ContainsKey("level") && data.ContainsKey("xp") && data.ContainsKey("xpMax")) {
-          var current = BehaviorDataService.L(data, "level");
-          var gained = BehaviorDataService.L(data, "xp");
-          var maximum = BehaviorDataService.L(data, "xpMax");
+          var current = BehaviorDataService.Integer(data, "level");
+          var gained = BehaviorDataService.Integer(data, "xp");
+          var maximum = BehaviorDataService.Integer(data, "xpMax");
           if (current is > 0 and <= 1000 && gained <= maximum && maximum > 0) {
             if (level is { } previous) {
               if (max is { } previousMax) {
@@ -114,7 +114,7 @@ internal static class BehaviorLegacyAnalysis {
       }
     }
     // The records list is non-empty, so at least one day exists.
-    days.Values.Last().DetailDropped = BehaviorDataService.L(session, "dropped");
+    days.Values.Last().DetailDropped = BehaviorDataService.Integer(session, "dropped");
     // Ordinal order on yyyy-MM-dd is chronological.
     return days.Values.OrderBy(d => d.Date, StringComparer.Ordinal).ToList();
   }
